@@ -11,18 +11,12 @@ namespace CouchbaseImportExport
         [Option('v', "view", Required = false, HelpText = "A view DesignDocument,ViewName formában")]
         public string View { get; set; }
 
-        [Option('i', "import", Required = false, MutuallyExclusiveSet = "export",
+        [Option('i', "import", Required = false, SetName = "import",
           HelpText = "Importálás, vagyis a lokál adatok mentése Couchbase-be (-i / -e megadása kötelező)")]
         public bool IsImport { get; set; }
 
-        [Option('e', "export", Required = false, MutuallyExclusiveSet = "export",
+        [Option('e', "export", Required = false, SetName = "export",
           HelpText = "Exportálás, vagyis a Couchbase-ből adatok mentése lokális fájlrendszerbe (-i / -e megadása kötelező)")]
         public bool IsExport { get; set; }
-
-        [HelpOption('h')]
-        public string GetUsage()
-        {
-            return HelpText.AutoBuild(this, (HelpText current) => { HelpText.DefaultParsingErrorsHandler(this, current); }, false);
-        }
     }
 }

@@ -28,10 +28,9 @@ namespace CouchbaseImportExport
             var parser = new Parser(settings =>
             {
                 settings.HelpWriter = Console.Error;
-                settings.MutuallyExclusive = true;
             });
 
-            if (!parser.ParseArguments(args, options))
+            if (parser.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag != ParserResultType.Parsed)
             {
                 Console.WriteLine("Hiba történt a paraméterek felinicialiálásánál!");
                 return;
