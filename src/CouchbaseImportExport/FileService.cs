@@ -23,7 +23,7 @@ namespace CouchbaseImportExport
 
             foreach (var document in documents)
             {
-                using (var fs = File.CreateText($"{directoryPath}\\{document.Key.Base64Encode()}.document"))
+                using (var fs = File.CreateText(Path.Combine(directoryPath, $"{document.Key.Base64Encode()}.document")))
                 {
                     fs.Write(document.Value);
                 }
@@ -38,7 +38,7 @@ namespace CouchbaseImportExport
 
             foreach (var document in documents)
             {
-                using (StreamWriter fileStream = File.CreateText($"{directoryPath}\\{document.Key.Base64Encode()}.document"))
+                using (StreamWriter fileStream = File.CreateText(Path.Combine(directoryPath, $"{document.Key.Base64Encode()}.document")))
                 {
                     await fileStream.WriteAsync(document.Value);
                 }
