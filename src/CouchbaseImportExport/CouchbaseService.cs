@@ -87,7 +87,7 @@ namespace CouchbaseImportExport
                 foreach (var key in keysChunk)
                 {
                     Couchbase.IOperationResult<string> resultValue;
-                    if (documents.TryGetValue(key, out resultValue) && resultValue != null)
+                    if (documents.TryGetValue(key, out resultValue) && resultValue != null && resultValue.Success)
                     {
                         exportDocuments.Add(new KeyValuePair<string, string>(key, resultValue.Value));
                     }
