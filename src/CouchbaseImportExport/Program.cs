@@ -30,7 +30,8 @@ namespace CouchbaseImportExport
                 settings.HelpWriter = Console.Error;
             });
 
-            if (parser.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag != ParserResultType.Parsed)
+            if (parser.ParseArguments<CommandLineOptions>(args).WithParsed(parsed => options = parsed).Tag != ParserResultType.Parsed
+                || !(options.IsImport || options.IsExport) || (options.IsExport && options.View?.Contains(',') != true))
             {
                 Console.WriteLine("Hiba történt a paraméterek felinicialiálásánál!");
                 return;

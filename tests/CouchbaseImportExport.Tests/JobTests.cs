@@ -59,15 +59,18 @@ namespace CouchbaseImportExport.Tests
                 files.ToDictionary(Path.GetFileName, File.ReadAllText));
         }
 
-        [Fact]
-        public void ImportAndExportTogetherAreRefused()
+        [Theory]
+        [InlineData("-i -e")]
+        [InlineData("")]
+        [InlineData("-e")]
+        public void ImportAndExportTogetherNeitherOrExportWithoutViewAreRefused(string modes)
         {
             var console = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                Program.Main(new[] { "-i", "-e", "-p", NewDirectory() });
+                Program.Main(modes.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Concat(new[] { "-p", NewDirectory() }).ToArray());
             }
             finally
             {
