@@ -109,10 +109,12 @@ namespace CouchbaseImportExport
                 //Insert Directory by Directory
                 foreach (var document in documents)
                 {
-                    bucket.Upsert(document.Key, document.Value);
+                    if (bucket.Upsert(document.Key, document.Value).Success)
+                    {
+                        importedDocumentCount++;
+                    }
                 }
 
-                importedDocumentCount += documents.Count();
                 ImportedDocumentCountChanged?.Invoke(this, importedDocumentCount);
             }
         }

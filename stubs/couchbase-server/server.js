@@ -39,7 +39,8 @@ function handle(request) {
       return respond(request, 0);
     case 0xb5: // get cluster config
       return respond(request, 0, undefined, Buffer.from(clusterConfig));
-    case 0x01: { // SET: extras are flags and expiry
+    case 0x01: { // SET: extras are flags and expiry; values over 20 MiB are refused (E2BIG), as by the server
+      if (request.value.length > 20 * 1024 * 1024) return respond(request, 0x03);
       const document = {flags: request.extras.subarray(0, 4), value: request.value, cas: ++lastCas};
       documents.set(request.key, document);
       return respond(request, 0, undefined, undefined, document.cas);

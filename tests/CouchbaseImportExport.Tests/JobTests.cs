@@ -42,6 +42,18 @@ namespace CouchbaseImportExport.Tests
         }
 
         [Fact]
+        public void ImportCountsOnlyTheDocumentsThatTheBucketTook()
+        {
+            var counts = new List<long>();
+            var service = new CouchbaseService(fixture.Bucket, null, 1);
+            service.ImportedDocumentCountChanged += (sender, count) => counts.Add(count);
+
+            service.ImportDocuments(new[] { new Dictionary<string, string> { { "small", "{}" }, { "too-large", new string('a', 21 * 1024 * 1024) } } });
+
+            Assert.Equal(new long[] { 1 }, counts);
+        }
+
+        [Fact]
         public void ExportWritesTheDocumentsThatTheViewLists()
         {
             var output = NewDirectory();
