@@ -82,7 +82,7 @@ namespace CouchbaseImportExport
                 //Get documents in chunk size
                 documents = bucket.Get<string>(keysChunk.ToList());
 
-                var exportDocuments = new List<KeyValuePair<string, string>>(ChunkSize) { };
+                var exportDocuments = new List<KeyValuePair<string, string>>(ChunkSize);
 
                 foreach (var key in keysChunk)
                 {

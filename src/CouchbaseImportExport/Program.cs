@@ -1,7 +1,6 @@
 using Couchbase;
 using Couchbase.Core;
 using CommandLine;
-using CouchbaseImportExport;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
